@@ -50,7 +50,9 @@ namespace GalveTor {
         private readonly object initLocker = new object();
 
         public SimpleDependencyObject() {
+            assignTimer.Start();
             _localDepenedencyProps = SetLocalDepProps();
+            assignTimer.Stop();
         }
 
         /// <summary>
@@ -96,9 +98,16 @@ namespace GalveTor {
         private Dictionary<SimpleDependencyProperty, BoundValue<object>> SetLocalDepProps() {
             lock (initLocker) {
                 var newDepProps = new Dictionary<SimpleDependencyProperty, BoundValue<object>>();
-                foreach (SimpleDependencyProperty sdp in SimpleDependencyProperty.GetPropertyList(GetType())) {
+                getDepPropsTimer.Start();
+                List<SimpleDependencyProperty> propList = SimpleDependencyProperty.GetPropertyList(GetType());
+                getDepPropsTimer.Stop();
+                foreach (SimpleDependencyProperty sdp in propList) {
+                    boundValueTimer.Start();
                     var boundValue = new BoundValue<object>(sdp, depPropChanged, depPropCoerce);
+                    boundValueTimer.Stop();
+                    addTimer.Start();
                     newDepProps.Add(sdp, boundValue);
+                    addTimer.Stop();
                 }
                 return newDepProps;
             }

@@ -3,8 +3,12 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
+using System.Diagnostics;
 using GalveTor;
 using Xunit;
+
+// The diagnostic timers are static and shared by every object, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace GalveTor.Tests
 {
@@ -51,6 +55,12 @@ namespace GalveTor.Tests
         public object Read(SimpleDependencyProperty property) { return GetValue(property); }
     }
 
+    public class TimedView : SimpleDependencyObject
+    {
+        public static readonly SimpleDependencyProperty FirstProperty = SimpleDependencyProperty.Register("First", typeof(int), typeof(TimedView));
+        public static readonly SimpleDependencyProperty SecondProperty = SimpleDependencyProperty.Register("Second", typeof(int), typeof(TimedView));
+    }
+
     public class PropertyTests
     {
         [Fact]
@@ -82,6 +92,23 @@ namespace GalveTor.Tests
             var view = new DerivedView { Count = 3 };
             Assert.Equal(3, view.Count);
             Assert.Equal("none", view.Text);
+        }
+
+        [Fact]
+        public void CreatingAnObjectRunsTheDiagnosticTimers()
+        {
+            Assert.NotNull(TimedView.FirstProperty);
+            Stopwatch[] timers = { SimpleDependencyObject.getDepPropsTimer, SimpleDependencyObject.boundValueTimer,
+                                   SimpleDependencyObject.addTimer, SimpleDependencyObject.assignTimer };
+            long[] before = timers.Select(t => t.ElapsedTicks).ToArray();
+
+            new TimedView();
+
+            for (int i = 0; i < timers.Length; i++)
+            {
+                Assert.True(timers[i].ElapsedTicks > before[i], "timer " + i + " did not grow");
+                Assert.False(timers[i].IsRunning);
+            }
         }
 
         [Fact]
