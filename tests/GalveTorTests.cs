@@ -58,7 +58,6 @@ namespace GalveTor.Tests
     public class TimedView : SimpleDependencyObject
     {
         public static readonly SimpleDependencyProperty FirstProperty = SimpleDependencyProperty.Register("First", typeof(int), typeof(TimedView));
-        public static readonly SimpleDependencyProperty SecondProperty = SimpleDependencyProperty.Register("Second", typeof(int), typeof(TimedView));
     }
 
     public class PropertyTests
