@@ -56,7 +56,7 @@ namespace GalveTor
                 if(foundProp != null)
                 {
                     nextObject = foundProp.GetValue(currentObject, null);
-                    if(isIndex)
+                    if(isIndex && nextObject != null)
                     {
                         IList arr = nextObject as IList;
                         if(arr != null)

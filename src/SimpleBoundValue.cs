@@ -54,9 +54,9 @@ namespace GalveTor
             {
                 throw new ArgumentNullException("propInfo", "propInfo cannont be null");
             }
-            if (!(propInfo.PropertyType is T))
+            if (!typeof(T).IsAssignableFrom(propInfo.PropertyType))
             {
-                throw new ArgumentException("propInfo is for a property of type '" + propInfo.PropertyType + "' for specified type of '" + Value.GetType() + "'");
+                throw new ArgumentException("propInfo is for a property of type '" + propInfo.PropertyType + "' for specified type of '" + typeof(T) + "'");
             }
 
             Owner = owner;

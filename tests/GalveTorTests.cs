@@ -227,6 +227,7 @@ namespace GalveTor.Tests
             Assert.False(BindingHelpers.TryResolve<object>(model, " ", out value));
             Assert.False(BindingHelpers.TryResolve<object>(model, "Child.Missing", out value));
             Assert.False(BindingHelpers.TryResolve<object>(model, "Child.Child.Name", out value));
+            Assert.False(BindingHelpers.TryResolve<object>(model, "Items[0]", out value));
             Assert.Null(value);
         }
 
