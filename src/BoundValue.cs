@@ -284,7 +284,7 @@ namespace GalveTor
                     }
                     else
                     {
-                        String.Format(CultureInfo.InvariantCulture, "Warning base binding of {0} for object type {1} doesn't support INotifyPropertyChanged.", binding.Path, binding.Source.GetType());
+                        System.Diagnostics.Trace.WriteLine(String.Format(CultureInfo.InvariantCulture, "Warning base binding of {0} for object type {1} doesn't support INotifyPropertyChanged.", binding.Path, binding.Source.GetType()));
                     }
                 }
             }

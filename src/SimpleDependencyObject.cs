@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -34,7 +35,7 @@ namespace GalveTor {
 
         #region Properties
 
-        private Dictionary<SimpleDependencyProperty, BoundValue<object>> _localDepenedencyProps = default(Dictionary<SimpleDependencyProperty, BoundValue<object>>);
+        private ConcurrentDictionary<SimpleDependencyProperty, BoundValue<object>> _localDepenedencyProps = default(ConcurrentDictionary<SimpleDependencyProperty, BoundValue<object>>);
 
         #endregion Properties
 
@@ -75,11 +76,10 @@ namespace GalveTor {
                 if (prop.OwnerType.IsAssignableFrom(GetType())) {
                     lock (initLocker) {
                         // This is checked again under the lock because another thread may have
-                        // added the same property after TryGetValue, and Dictionary.Add throws on
-                        // a duplicate key.
+                        // added the same property after TryGetValue, and its value must be kept.
                         if (!_localDepenedencyProps.ContainsKey(prop)) {
                             value = new BoundValue<object>(prop, depPropChanged, depPropCoerce);
-                            _localDepenedencyProps.Add(prop, value);
+                            _localDepenedencyProps.TryAdd(prop, value);
                         } else {
                             value = _localDepenedencyProps[prop];
                         }
@@ -95,9 +95,9 @@ namespace GalveTor {
         /// Creates one BoundValue per property registered for the runtime type. Each one is routed
         /// through this object's change and coerce handlers.
         /// </summary>
-        private Dictionary<SimpleDependencyProperty, BoundValue<object>> SetLocalDepProps() {
+        private ConcurrentDictionary<SimpleDependencyProperty, BoundValue<object>> SetLocalDepProps() {
             lock (initLocker) {
-                var newDepProps = new Dictionary<SimpleDependencyProperty, BoundValue<object>>();
+                var newDepProps = new ConcurrentDictionary<SimpleDependencyProperty, BoundValue<object>>();
                 getDepPropsTimer.Start();
                 List<SimpleDependencyProperty> propList = SimpleDependencyProperty.GetPropertyList(GetType());
                 getDepPropsTimer.Stop();
@@ -106,7 +106,7 @@ namespace GalveTor {
                     var boundValue = new BoundValue<object>(sdp, depPropChanged, depPropCoerce);
                     boundValueTimer.Stop();
                     addTimer.Start();
-                    newDepProps.Add(sdp, boundValue);
+                    newDepProps.TryAdd(sdp, boundValue);
                     addTimer.Stop();
                 }
                 return newDepProps;

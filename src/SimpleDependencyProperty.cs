@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 
 namespace GalveTor
@@ -12,13 +13,13 @@ namespace GalveTor
     {
         #region Static Members
 
-        private static readonly Dictionary<Type, List<SimpleDependencyProperty>> RegisteredPropertyListPerType;
-        private static readonly Dictionary<Type, List<SimpleDependencyProperty>> RegisteredPropertyListTotal;
+        private static readonly ConcurrentDictionary<Type, List<SimpleDependencyProperty>> RegisteredPropertyListPerType;
+        private static readonly ConcurrentDictionary<Type, List<SimpleDependencyProperty>> RegisteredPropertyListTotal;
 
         static SimpleDependencyProperty()
         {
-            RegisteredPropertyListPerType = new Dictionary<Type, List<SimpleDependencyProperty>>();
-            RegisteredPropertyListTotal = new Dictionary<Type, List<SimpleDependencyProperty>>();
+            RegisteredPropertyListPerType = new ConcurrentDictionary<Type, List<SimpleDependencyProperty>>();
+            RegisteredPropertyListTotal = new ConcurrentDictionary<Type, List<SimpleDependencyProperty>>();
         }
 
         /// <summary>
@@ -39,11 +40,15 @@ namespace GalveTor
                 {
                     if (!RegisteredPropertyListPerType.ContainsKey(ownerType))
                     {
-                        RegisteredPropertyListPerType.Add(ownerType, new List<SimpleDependencyProperty>());
+                        RegisteredPropertyListPerType.TryAdd(ownerType, new List<SimpleDependencyProperty>());
                     }
                 }
             }
-            RegisteredPropertyListPerType[ownerType].Add(retVal);
+            // The list is appended under the lock that GetPropertyList holds while it copies it.
+            lock (RegisteredPropertyListPerType)
+            {
+                RegisteredPropertyListPerType[ownerType].Add(retVal);
+            }
 
 
             return retVal;
@@ -73,7 +78,7 @@ namespace GalveTor
                             }
                         }
 
-                        RegisteredPropertyListTotal.Add(simpleDependancyObjectType, propList);
+                        RegisteredPropertyListTotal.TryAdd(simpleDependancyObjectType, propList);
                     }
                 }
             }
