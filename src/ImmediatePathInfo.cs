@@ -53,12 +53,12 @@ namespace GalveTor
             }
             else
             {
-                IList arrayItem = (IList) PathProperty.GetValue(SourceObj, null);
+                IList list = (IList) PathProperty.GetValue(SourceObj, null);
 
                 // A null list or an out-of-range index reads as null instead of throwing.
-                if(arrayItem != null && arrayItem.Count > IndexValue)
+                if(list != null && list.Count > IndexValue)
                 {
-                    retVal = arrayItem[IndexValue];
+                    retVal = list[IndexValue];
                 }
                 else
                 {
@@ -83,8 +83,8 @@ namespace GalveTor
             {
                 // An indexed write replaces the list element rather than the property, so the
                 // property needs no setter.
-                IList arrayItem = (IList)PathProperty.GetValue(SourceObj, null);
-                arrayItem[IndexValue] = newVal;
+                IList list = (IList)PathProperty.GetValue(SourceObj, null);
+                list[IndexValue] = newVal;
             }
         }
         #region Static Private Members
@@ -93,15 +93,15 @@ namespace GalveTor
         /// Splits on '[', ',' and ']', dropping empty pieces, so "Items[2]" gives "Items" and "2".
         /// More than two pieces, as in "M[1,2]", throws ArgumentException.
         /// </summary>
-        private static string ParseOutParameters(string fullCommandString, out string parameters)
+        private static string ParseOutParameters(string pathSegment, out string parameters)
         {
             parameters = String.Empty;
             char[] seperators = new char[] { '[', ',', ']' };
-            if(String.IsNullOrEmpty(fullCommandString))
+            if(String.IsNullOrEmpty(pathSegment))
             {
                 return "";
             }
-            var options = fullCommandString.Split(seperators, StringSplitOptions.RemoveEmptyEntries);
+            var options = pathSegment.Split(seperators, StringSplitOptions.RemoveEmptyEntries);
             if(options.Length == 0)
             {
                 return "";
@@ -117,7 +117,7 @@ namespace GalveTor
             }
             else
             {
-                throw new ArgumentException("Unable to resolve path '" + fullCommandString + "'");
+                throw new ArgumentException("Unable to resolve path '" + pathSegment + "'");
             }
         }
 
