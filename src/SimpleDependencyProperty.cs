@@ -72,7 +72,7 @@ namespace GalveTor
                         List<SimpleDependencyProperty> propList = new List<SimpleDependencyProperty>();
                         foreach (Type t in RegisteredPropertyListPerType.Keys)
                         {
-                            if (t.IsAssignableFrom((simpleDependancyObjectType)))
+                            if (t.IsAssignableFrom(simpleDependancyObjectType))
                             {
                                 propList.AddRange(RegisteredPropertyListPerType[t]);
                             }
